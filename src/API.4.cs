@@ -60,7 +60,7 @@ namespace RKIWeb
                     signingCEK = signingCSK;
                 }
 
-                rc = ProcessRKI_NGA2(isTest, bool.Parse( ConfigurationManager.AppSettings["IVsAreBlank"] ), serialnum, signingCSK, signingCEK, ref rkmsBB, ref strOutputLog);
+                rc = ProcessRKI_NGA2(isTest, bool.Parse( ConfigurationManager.AppSettings["IVsAreBlank"] ), serialnum, signingCSK, signingCEK, out rkmsBB, out strOutputLog) == NGA.RETURN_CODE.RETURN_CODE_DO_SUCCESS_COMM_TIMEOUT ? RETURN_CODE.RETURN_CODE_OK : RETURN_CODE.RETURN_CODE_GENERIC_FAIL;
             }
             // RKI URL Case.
             else

@@ -8,7 +8,7 @@ using RKIUtility;
 
 namespace RKIWeb
 {
-    public class API
+    public partial class API
     {
         private const string CE_PaddingMethod = "2";
         private const string SA_SaltLength = "2";
@@ -31,6 +31,13 @@ namespace RKIWeb
         private const string strMessageDeviceVerifyKeyErr = "Device failed on key verification command.";
         private const string strMessageHostVerifyKeyErr = "Host failed to verify device key loaded. Device sent wrong message.";
         private const bool isClearInstallation = true;
+        private const string ENDLINE = "\r\n";
+        // Size of the reply buffer for the NGA exchange's reader commands.
+        private const int MAX_REQUEST_LENGTH = 1024;
+        // The shortest CGN command, in bytes.
+        private const int CGN_xml_inc_length = 16;
+        // Index of the byte of the reader's CGN3 reply that must hold 176 (0xB0).
+        private const int CGN_xml_key_length_offset = 8;
 
         public API()
         {

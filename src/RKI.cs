@@ -3,7 +3,7 @@ using System.Linq;
 using System.IO.Ports;
 using System.Windows;
 using IDTechSDK;
-namespace RKIWeb
+namespace RKIWeb.NGA
 {
 	/// <summary>
 	/// Codes returned by the key injection steps. They are a separate enum from
@@ -24,6 +24,11 @@ namespace RKIWeb
 		RETURN_CODE_CHALLENGE_MISMATCH = 127,
         RETURN_CODE_REQUEST_NOT_COMPLETE_NGA = 128
 	};
+}
+namespace RKIWeb
+{
+    using RETURN_CODE = RKIWeb.NGA.RETURN_CODE;
+
     public partial class API
     {
         #region NGA RKI
@@ -49,7 +54,7 @@ namespace RKIWeb
             strOutputLog += "KEY EXCHANGE BLOCK SENT TO THE WEB API:   " + stringCEK + "\r\n";
             byte[] CMD = new byte[512];
 
-            bool succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, out rsptxt);
+            bool succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
             // The status is read from characters 9-12 before success is checked. A reply shorter
             // than 13 characters throws here instead of returning a code.
             if (rsptxt.Substring(9, 4) != "0000")
@@ -101,7 +106,7 @@ namespace RKIWeb
 
             //construct key exchange block command and send to device
             fileData = "";
-            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(k1, KSN, out fileData);
+            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(k1, KSN, ref fileData);
             if ((int)rt != 0)
             {
                 strOutputLog += "KEY EXCHANGE BLOCK CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
@@ -136,7 +141,7 @@ namespace RKIWeb
             // serial number, with no separator.
             tmpReqChallenge2 = Common.getHexStringFromBytes(CMD).ToUpper();
             onlyKSN = "KSN=" + serialnum + tmpReqChallenge2;
-            succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, out rsptxt);
+            succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
             if (rsptxt.Substring(9, 4) != "0000")
             {
                 strOutputLog += rsptxt + "\r\n";
@@ -170,7 +175,7 @@ namespace RKIWeb
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
 
             KSN = "";
-            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(k1, fileData, out KSN);
+            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(k1, fileData, ref KSN);
             if ((int)rt != 0)
             {
                 strOutputLog += "KEY EXCHANGE VERIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
@@ -186,7 +191,7 @@ namespace RKIWeb
             strOutputLog += "GOT KEY EXCHANGE VERIFICATION RESPONSE\r\n";
             KSN = Common.getHexStringFromBytes(CMD).ToUpper();
             KSN = "KSN=" + serialnum + KSN;
-            succeeded = SendToWebAPI(isTest, isMfg, KSN, out rsptxt);
+            succeeded = SendToWebAPI(isTest, isMfg, KSN, ref rsptxt);
             if (rsptxt.Substring(9, 4) != "0000")
             {
                 strOutputLog += "\r\nGOT NO ACK FROM KEY EXCHANGE VERIFICATION RESPONSE\r\n";
