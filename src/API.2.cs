@@ -56,7 +56,7 @@ namespace RKIWeb
                 }
 
                 // Pull out the response code to see if RKI returned an error.
-                if (HTTPResponse.Substring(HTTPResponse.Length - 41, 14) != "<responsecode>")
+                if (HTTPResponse.Substring(HTTPResponse.Length - 41, 14) != "<RESPONSECODE>")
                 {
                     strOutputLog += HTTPResponse + "\r\n";
                     strOutputLog += "Sorry an error has occurred in RKI." + "\r\n";

@@ -293,11 +293,11 @@ namespace RKIWeb
         {
             bool blSucc = false;
             bool isTestMode = IDTechPKI.RKI.isTestCert(certCSK);
-            // isProduction holds the isTestCert result, so the mode printed and the first flag
-            // passed below both follow that result.
+            // isProduction holds the isTestCert result: a test certificate prints TEST and
+            // passes true, the test flag, as the first flag below.
             bool isProduction = isTestMode;
 
-            if (!isProduction)
+            if (isProduction)
                 strOutputLog += "RKI Mode:TEST";
             else
                 strOutputLog += "RKI Mode:Production";

@@ -163,11 +163,11 @@ namespace RKIWeb
                 strOutputLog += response_desc + "\r\n";
                 return false;
             }
-            // The server reply must start with the request prefix plus "00". "rkirevb_serial=" is
-            // 15 characters, so 15 + 2 = 17. Substring throws if the reply is shorter than 17
-            // characters, which the empty check above does not cover.
+            // The upper-cased server reply must start with the upper-cased request prefix plus
+            // "00". "rkirevb_serial=" is 15 characters, so 15 + 2 = 17. Substring throws if the
+            // reply is shorter than 17 characters, which the empty check above does not cover.
             string ksid = response_desc.Substring(0, 17);
-            if (ksid != (strNum + "00"))
+            if (ksid != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += response_desc + "\r\n";
                 return false;
@@ -234,7 +234,7 @@ namespace RKIWeb
             // "HashId=" is 7 characters plus "00", giving 9. Anything after these 9 characters is
             // the payload for the second reader command.
             ksid = response_desc.Substring(0, 9);
-            if (ksid != (strNum + "00"))
+            if (ksid != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += "ERROR: unexpected ksid.\r\n";
                 return false;
@@ -298,7 +298,7 @@ namespace RKIWeb
             // "lf=" is 3 characters plus "00", giving 5. On a mismatch only the text after the
             // first 5 characters is logged, so a reply shorter than 5 characters throws here.
             ksid = response_desc.Substring(0, 5);
-            if (ksid != (strNum + "00"))
+            if (ksid != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += response_desc.Substring(5, response_desc.Length - 5) + "\r\n";
                 return false;

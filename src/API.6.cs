@@ -184,9 +184,9 @@ namespace RKIWeb
                         }
                         else if (recvData.Length == 2)
                         {
-                            // The status word is built as first byte * 0xFF + second byte. For
-                            // 0x7F, 0x10 that gives 127 * 255 + 16 = 32401 = 0x7E91.
-                            Int16 ack = (Int16)(recvData[0] * 0xFF + recvData[1]);
+                            // The status word is built as first byte * 0x100 + second byte. For
+                            // 0x7F, 0x10 that gives 0x7F10.
+                            Int16 ack = (Int16)(recvData[0] * 0x100 + recvData[1]);
                             strOutputLog += "\r\n\r\nack: " + string.Format("0x{0:X4}", (UInt16)ack) + " : " + IDTechSDK.errorCode.getErrorString((RETURN_CODE)ack) + "\r\n";
                             // A two byte status reply is logged and reported as success without
                             // contacting the server.
@@ -274,7 +274,7 @@ namespace RKIWeb
                         }
                         else if (recvData.Length == 2)
                         {
-                            Int16 ack = (Int16)(recvData[0] * 0xFF + recvData[1]);
+                            Int16 ack = (Int16)(recvData[0] * 0x100 + recvData[1]);
                             strOutputLog += "\r\n\r\nack: " + string.Format("0x{0:X4}", (UInt16)ack) + " : " + IDTechSDK.errorCode.getErrorString((RETURN_CODE)ack) + "\r\n";
                             // Any status reply after applying the key counts as applied, and the
                             // result is not reported back to the server.
@@ -282,7 +282,7 @@ namespace RKIWeb
                         }
                         else if (deviceType == IDTechSDK.IDT_DEVICE_Types.IDT_DEVICE_VP3350HID && recvData.Length == 3)
                         {
-                            Int16 ack = (Int16)(recvData[0] * 0xFF + recvData[1]);
+                            Int16 ack = (Int16)(recvData[0] * 0x100 + recvData[1]);
                             strOutputLog += "\r\n\r\nack: " + string.Format("0x{0:X4}", (UInt16)ack) + " : " + IDTechSDK.errorCode.getErrorString((RETURN_CODE)ack) + "\r\n";
                             return true;
                         }

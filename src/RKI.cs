@@ -169,7 +169,7 @@ namespace RKIWeb
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             bool verified = false;
-            if (verifyAck.Length != 0 && verifyAck[0].ToString() == "")
+            if (verifyAck.Length != 0 && verifyAck[0].ToString() == "160")
                 verified = true;
             if (!verified)
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
