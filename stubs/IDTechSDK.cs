@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace IDTechSDK
 {
@@ -128,14 +129,7 @@ namespace IDTechSDK
         internal static RETURN_CODE Exchange(string hexData, out byte[] reply)
         {
             List<byte> bytes = new List<byte>();
-            string digits = "";
-            foreach (char c in hexData ?? "")
-            {
-                if (Uri.IsHexDigit(c))
-                {
-                    digits += c;
-                }
-            }
+            string digits = new string(hexData.Where(Uri.IsHexDigit).ToArray());
             for (int i = 0; i < digits.Length; i += 2)
             {
                 bytes.Add(Convert.ToByte(digits.Substring(i, Math.Min(2, digits.Length - i)), 16));
