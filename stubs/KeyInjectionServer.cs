@@ -41,29 +41,28 @@ namespace KeyInjectionServices
         };
 
         /// <summary>The address the services listen on.</summary>
-        public static string BaseAddress { get; private set; }
+        private static string baseAddress;
 
         /// <summary>Starts the services once per process and routes https requests to them.</summary>
-        public static string Start()
+        public static void Start()
         {
             lock (sync)
             {
                 if (listener != null)
                 {
-                    return BaseAddress;
+                    return;
                 }
                 LoadData();
                 TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
                 int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
-                BaseAddress = "http://127.0.0.1:" + port + "/";
+                baseAddress = "http://127.0.0.1:" + port + "/";
                 listener = new HttpListener();
-                listener.Prefixes.Add(BaseAddress);
+                listener.Prefixes.Add(baseAddress);
                 listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
                 WebRequest.RegisterPrefix("https", new Router());
-                return BaseAddress;
             }
         }
 
@@ -71,7 +70,7 @@ namespace KeyInjectionServices
         {
             public WebRequest Create(Uri uri)
             {
-                return WebRequest.CreateHttp(BaseAddress + uri.Host + uri.PathAndQuery);
+                return WebRequest.CreateHttp(baseAddress + uri.Host + uri.PathAndQuery);
             }
         }
 
