@@ -16,7 +16,7 @@ namespace IDTechPKI
         /// <summary>A test certificate holds the ASCII text "TEST".</summary>
         public static bool isTestCert(byte[] cert)
         {
-            return cert != null && Encoding.ASCII.GetString(cert).Contains("TEST");
+            return Encoding.ASCII.GetString(cert).Contains("TEST");
         }
 
         public static RETURN_CODE Create_KeyRequestCommandString(string sequence, string keyInfo, ref string command)

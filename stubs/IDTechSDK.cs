@@ -89,7 +89,7 @@ namespace IDTechSDK
             }
             if (Enum.IsDefined(typeof(RETURN_CODE), code))
             {
-                return code.ToString().Replace('_', ' ').Trim();
+                return code.ToString().Replace('_', ' ');
             }
             return "Reader status " + ((ushort)code).ToString("X4", CultureInfo.InvariantCulture);
         }
