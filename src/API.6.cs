@@ -231,7 +231,7 @@ namespace RKIWeb
                     if (first5 != "83050")
                     {
                         strOutputLog += "\r\nReceived invalid RKI: " + receivedRKI;
-                        return retValue;
+                        return false;
                     }
                     else
                     {

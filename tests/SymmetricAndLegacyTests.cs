@@ -111,6 +111,16 @@ namespace RKIWeb.Tests
         }
 
         [Fact]
+        public void ProcessRKI_Legacy_UnknownSerial_Fails()
+        {
+            Connect(IDT_DEVICE_Types.IDT_DEVICE_VP3300, DEVICE_PROTOCOL_Types.ITP);
+            string log = "";
+
+            Assert.False(API.ProcessRKI_Legacy(false, UnknownSerial, ref log));
+            Assert.Contains("Received invalid RKI", log);
+        }
+
+        [Fact]
         public void ProcessRKI_Legacy_NoReader_Fails()
         {
             Disconnect();
