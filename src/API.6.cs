@@ -164,9 +164,9 @@ namespace RKIWeb
                 }
                 else
                 {//Augusta
-                    // sendRKI is still empty here, so this sends an empty data command, with
-                    // recvData sized at 256 bytes.
-                    rt = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand_ext(sendRKI, calcNextNGA, ref recvData, timeoutMS, false, "");
+                    // inputLine holds the request command "D3" here; it goes as a data command,
+                    // with recvData sized at 256 bytes.
+                    rt = IDTechSDK.IDT_Device.SharedController.device_sendDataCommand_ext(inputLine, calcNextNGA, ref recvData, timeoutMS, false, "");
                 }
 
 
@@ -188,9 +188,9 @@ namespace RKIWeb
                             // 0x7F, 0x10 that gives 0x7F10.
                             Int16 ack = (Int16)(recvData[0] * 0x100 + recvData[1]);
                             strOutputLog += "\r\n\r\nack: " + string.Format("0x{0:X4}", (UInt16)ack) + " : " + IDTechSDK.errorCode.getErrorString((RETURN_CODE)ack) + "\r\n";
-                            // A two byte status reply is logged and reported as success without
+                            // A two byte status reply is logged and reported as a failure without
                             // contacting the server.
-                            return !retValue;
+                            return retValue;
                         }
 
                     }
@@ -226,7 +226,7 @@ namespace RKIWeb
                 else
                 {
                     // This throws if the reply is shorter than 5 characters; the outer catch logs
-                    // the exception and the method returns true, because retValue is already true.
+                    // the exception and the method returns false.
                     string first5 = receivedRKI.Substring(0,5);
                     if (first5 != "83050")
                     {
@@ -324,7 +324,7 @@ namespace RKIWeb
             {
                 strOutputLog += "Exception: " + ex.Message.ToString();
             }
-            return retValue;
+            return false;
         }
     }
 }

@@ -4,7 +4,8 @@
 // RETURN_CODE_NO_RESPONSE and an empty reply. Connected, every command succeeds: a command that
 // carries data answers with that data and the reader keeps it; a command without data answers
 // with what the reader keeps (after connecting, a 10-byte identity). A data command given as
-// text is read as hex. The reply always replaces the caller's buffer.
+// text is read as hex; IDT_Device's is a command byte followed by its data, and an empty one gets
+// no answer. The reply always replaces the caller's buffer.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -128,13 +129,18 @@ namespace IDTechSDK
 
         internal static RETURN_CODE Exchange(string hexData, out byte[] reply)
         {
+            return Exchange(Hex(hexData), out reply);
+        }
+
+        internal static byte[] Hex(string hexData)
+        {
             List<byte> bytes = new List<byte>();
             string digits = new string(hexData.Where(Uri.IsHexDigit).ToArray());
             for (int i = 0; i < digits.Length; i += 2)
             {
                 bytes.Add(Convert.ToByte(digits.Substring(i, Math.Min(2, digits.Length - i)), 16));
             }
-            return Exchange(bytes.ToArray(), out reply);
+            return bytes.ToArray();
         }
     }
 
@@ -174,9 +180,16 @@ namespace IDTechSDK
             return Reader.Exchange(data, out response);
         }
 
+        /// <summary>The command's first byte is its code and the rest its data.</summary>
         public RETURN_CODE device_sendDataCommand_ext(string command, bool calcLRC, ref byte[] response, int timeout, bool firmware, string outputCommand)
         {
-            return Reader.Exchange(command, out response);
+            byte[] bytes = Reader.Hex(command);
+            if (bytes.Length == 0)
+            {
+                response = new byte[0];
+                return RETURN_CODE.RETURN_CODE_NO_RESPONSE;
+            }
+            return Reader.Exchange(bytes.Skip(1).ToArray(), out response);
         }
     }
 

@@ -98,14 +98,14 @@ namespace RKIWeb.Tests
         }
 
         [Fact]
-        public void ProcessRKI_Legacy_TwoByteStatusReply_LogsTheStatusWord()
+        public void ProcessRKI_Legacy_TwoByteStatusReply_FailsAndLogsTheStatusWord()
         {
             Connect(IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA, DEVICE_PROTOCOL_Types.ITP);
             byte[] reply = null;
             IDTechComm.sendCommand(new byte[] { 0x7F, 0x10 }, ref reply);
             string log = "";
 
-            Assert.True(API.ProcessRKI_Legacy(false, Serial, ref log), log);
+            Assert.False(API.ProcessRKI_Legacy(false, Serial, ref log), log);
             Assert.Contains("ack: 0x7F10 : ", log);
             Assert.DoesNotContain("Received valid RKI", log);
         }
