@@ -85,7 +85,7 @@ namespace RKIWeb {
                     // A device reply starting with byte 44 means success. A reply of 4 to 6 bytes
                     // starting with 47 carries a device error code in bytes 1 and 2, high byte
                     // first. For example, 47, 0x01, 0x02 gives 0x0102.
-                    if (ucReturn[0] != 44 || ucReturn.Length < 2)
+                    if (ucReturn.Length < 2 || ucReturn[0] != 44)
                     {
                         if ((ucReturn.Length == 4 || ucReturn.Length == 5 || ucReturn.Length == 6) && ucReturn[0] == 47)
                         {
@@ -131,7 +131,7 @@ namespace RKIWeb {
                 // again once a 47-prefixed device error has replaced it.
                 strOutputLog = strOutputLog + "error CGN-STRINGKEY >> " + String.Format("0x{0:x4}", (ushort)retCode) + " [COMPLETED]";
 
-                if (ucReturn[0] != 44 || ucReturn.Length < 2)
+                if (ucReturn.Length < 2 || ucReturn[0] != 44)
                 {
                     if (ucReturn.Length == 4 || ucReturn.Length == 5 || ucReturn.Length == 6)
                     {
@@ -156,7 +156,7 @@ namespace RKIWeb {
             strOutputLog = strOutputLog + "[Step 2 - CGN-STRINGKEY] ";
 
             strSend = "CGN3~" + serialnum + strResponse;
-            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue))
+            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue) || string.IsNullOrEmpty(strWSReturnValue))
             {
                 strOutputLog = strOutputLog + strWSReturnValue;
                 return RETURN_CODE.RETURN_CODE_KEYREGEN__WS_CONNECT_FAIL;

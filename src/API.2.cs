@@ -56,7 +56,7 @@ namespace RKIWeb
                 }
 
                 // Pull out the response code to see if RKI returned an error.
-                if (HTTPResponse.Substring(HTTPResponse.Length - 41, 14) != "<RESPONSECODE>")
+                if (HTTPResponse.Length < 41 || HTTPResponse.Substring(HTTPResponse.Length - 41, 14) != "<RESPONSECODE>")
                 {
                     strOutputLog += HTTPResponse + "\r\n";
                     strOutputLog += "Sorry an error has occurred in RKI." + "\r\n";
@@ -149,7 +149,7 @@ namespace RKIWeb
             }
 
             // Isolate Response Code
-            if (HTTPResponse.Substring(HTTPResponse.Length - 41, 2) != "00")
+            if (HTTPResponse.Length < 41 || HTTPResponse.Substring(HTTPResponse.Length - 41, 2) != "00")
             {
                 strOutputLog += HTTPResponse + "\r\n";
                 strOutputLog += "Sorry an error has occurred." + "\r\n";
@@ -226,7 +226,7 @@ namespace RKIWeb
                 return false;
             }
 
-            if (HTTPResponse.Substring(HTTPResponse.Length - 41, 2) != "00")
+            if (HTTPResponse.Length < 41 || HTTPResponse.Substring(HTTPResponse.Length - 41, 2) != "00")
             {
                 strOutputLog += HTTPResponse + "\r\n";
                 strOutputLog += "Sorry an error has occurred." + "\r\n";

@@ -55,14 +55,15 @@ namespace RKIWeb
             byte[] CMD = new byte[512];
 
             bool succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
-            // The status is read from characters 9-12 before success is checked. A reply shorter
-            // than 13 characters throws here instead of returning a code.
-            if (rsptxt.Substring(9, 4) != "0000")
+            // The status at characters 9-12 is read only from a successful reply long enough to
+            // hold it; a failed call or a shorter reply gives RETURN_CODE_RESOURCE_UNAVAILABLE.
+            // The same holds at each round trip.
+            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
-            if (!succeeded)
+            if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
@@ -84,13 +85,13 @@ namespace RKIWeb
                 rt = IDTechSDK.IDTechComm.sendCommand(Response, ref CMD, cmdLog: true);
                 if (rt == IDTechSDK.RETURN_CODE.RT_SUCCESS)
                 {
-                    // A reply that does not start with 0xA0 counts as an error. For replies of
-                    // length 3 or 4, a 0x91 second byte means bytes 2-3 carry the reader's own
-                    // error code. For example, 0x91 0x01 0x02 gives 0x0102.
-                    if (CMD[0] != 0xA0 || CMD.Length < 2)
+                    // A reply that does not start with 0xA0 counts as an error. For a reply of
+                    // length 4, a 0x91 second byte means bytes 2-3 carry the reader's own error
+                    // code. For example, 0x91 0x01 0x02 in bytes 1-3 gives 0x0102.
+                    if (CMD.Length < 2 || CMD[0] != 0xA0)
                         if (CMD.Length == 1 || CMD.Length == 3 || CMD.Length == 4)
                         {
-                            if (CMD[1] == 0x91)
+                            if (CMD.Length == 4 && CMD[1] == 0x91)
                                 rt = (IDTechSDK.RETURN_CODE)((CMD[2] << 8) + CMD[3]); // spectrum error
                             else rt = IDTechSDK.RETURN_CODE.RT_ERROR;
                         }
@@ -119,11 +120,11 @@ namespace RKIWeb
             if ((int)rt != 0)
             {
                 strOutputLog += "\r\nKEY EXCHANGE BLOCK CMD RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
-                if ((CMD[0] != 0xA0 || CMD.Length < 2))
+                if ((CMD.Length < 2 || CMD[0] != 0xA0))
                 {
                     if (CMD.Length == 1 || CMD.Length == 3 || CMD.Length == 4)
                     {
-                        if (CMD[1] == 0x91)
+                        if (CMD.Length == 4 && CMD[1] == 0x91)
                         {
                             rt = (IDTechSDK.RETURN_CODE)((CMD[2] << 8) + CMD[3]);
                         }
@@ -142,12 +143,12 @@ namespace RKIWeb
             tmpReqChallenge2 = Common.getHexStringFromBytes(CMD).ToUpper();
             onlyKSN = "KSN=" + serialnum + tmpReqChallenge2;
             succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
-            if (rsptxt.Substring(9, 4) != "0000")
+            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
             {
                 strOutputLog += rsptxt + "\r\n";
                 return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
-            if (!succeeded)
+            if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
@@ -192,12 +193,12 @@ namespace RKIWeb
             KSN = Common.getHexStringFromBytes(CMD).ToUpper();
             KSN = "KSN=" + serialnum + KSN;
             succeeded = SendToWebAPI(isTest, isMfg, KSN, ref rsptxt);
-            if (rsptxt.Substring(9, 4) != "0000")
+            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
             {
                 strOutputLog += "\r\nGOT NO ACK FROM KEY EXCHANGE VERIFICATION RESPONSE\r\n";
                 return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
-            if (!succeeded)
+            if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
