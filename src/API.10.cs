@@ -175,8 +175,7 @@ namespace RKIWeb
             
 	        Request_KeyInfo = Common.getByteArray(DeviceData);
 
-			byte[] Response_BDK_KCV128 = null;
-			rt = sc.device_sendVivoCommandP2_ext(Common.getByteArray("00") [0], Common.getByteArray("0B") [0], Response_BDK_KCV128,
+			rt = sc.device_sendVivoCommandP2_ext(Common.getByteArray("00") [0], Common.getByteArray("0B") [0], Request_KeyInfo,
 				              ref Response_ACK, timeout, false, "");
 
             if(rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)	        
@@ -212,8 +211,9 @@ namespace RKIWeb
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             
-            // Any reply other than the retry text is treated as a failure.
-            if(Plaintext.Substring(4,18) != "Error: Retry API ")
+            // Any reply other than the retry text, upper-cased like every reply, is treated as a
+            // failure.
+            if(Plaintext.Substring(4,17) != "ERROR: RETRY API ")
             {                       
                 strOutputLog = string.Concat(strOutputLog, Plaintext, "\r\n");
                 strOutputLog = string.Concat(strOutputLog, "Send BDK KSN and KCV to Web API: Error \r\n");

@@ -200,8 +200,7 @@ namespace RKIWeb
 
             commandToSend = Common.getByteArray(strCommandString);
 
-            byte[] data = null;
-            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("22")[0], data, ref dataOut, (int)cmdLen, bFirmware, strOutputCommand);
+            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("22")[0], commandToSend, ref dataOut, (int)cmdLen, bFirmware, strOutputCommand);
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 strOutputLog += "Sorry an error has occurred.\r\n";

@@ -164,9 +164,8 @@ namespace RKIWeb
                         }
 
                         _stringRR = "";
-                        // The verification command built here is converted to bytes, but the D4
-                        // request below sends no payload; the reader's D4 reply is what goes to
-                        // the server.
+                        // The verification command built here is sent with the D4 request; the
+                        // reader's D4 reply is what goes to the server.
                         rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(_stringBB, _stringDB, ref _stringRR);
                         if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
@@ -176,8 +175,7 @@ namespace RKIWeb
                         _stringMC = Common.getByteArray(_stringRR);
 
                         {
-                            byte[] _OutputResponse2 = null;
-                            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("D4")[0], _OutputResponse2, ref _byteResponse, 0);
+                            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("D4")[0], _stringMC, ref _byteResponse, 0);
                             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                             {
                                 _stringRR = "Get D4 Success.";

@@ -163,10 +163,9 @@ namespace RKIWeb
             }
 
             commandBytes = Common.getByteArray(verifyLabel);
-            byte[] noData = null;
-            // The verification string is converted to bytes, but 10/02 is sent with no data; only
-            // the reader's reply in returnData is used afterwards.
-            returnCode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("10")[0], Common.getByteArray("02")[0], noData,
+            // The verification string goes to the reader with 10/02; the reader's reply in
+            // returnData is what the service receives.
+            returnCode = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("10")[0], Common.getByteArray("02")[0], commandBytes,
                   ref returnData, processLength, false, "");
             if (returnCode != IDTechSDK.RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {

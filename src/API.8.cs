@@ -170,8 +170,7 @@ namespace RKIWeb
                     return RETURN_CODE.RETURN_CODE_ERROR;
                 }
                 dataOut = Common.getByteArray(stringRespPacket);
-                byte[] dataRespPacket = null;
-                rc = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("b5")[0], Common.getByteArray("4c")[0], dataRespPacket, ref dataIn, target, false, "");
+                rc = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("b5")[0], Common.getByteArray("4c")[0], dataOut, ref dataIn, target, false, "");
                 if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     strOutputLog += "Error: Device Failed to Process Send Verifiation. Device Failed to Process Send Verification if error " + string.Format("{0:X4}", (UInt16)rc) + "." + ENDLINE;

@@ -165,8 +165,7 @@ namespace RKIWeb
             }
 
             vivoCmdData = Common.getByteArray(url);
-            byte[] verifyData = null;
-            rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("4556")[0], verifyData, ref getKeyResponse2, nVivoCmd, false, "");
+            rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("4556")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Key verification command error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;

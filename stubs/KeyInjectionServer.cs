@@ -4,7 +4,8 @@
 // segment, so that no request leaves the machine. It serves the readers and GetCustomKeys users
 // listed in rki-server.txt. Each reply is built from the request, in the layout that the
 // exchange reading it parses; a reader serial number that is not listed gets the exchange's
-// failure reply, with the text "UNKNOWN SERIAL".
+// failure reply, with the text "UNKNOWN SERIAL". The round that closes an exchange must carry the
+// reader's answer to a key verification command, or it gets the failure reply "NOT VERIFIED".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,10 +25,13 @@ namespace KeyInjectionServices
         /// <summary>Marker of the certificate data that the services hand to the reader.</summary>
         private const string CertificateMarker = "4B43";
         private const string KeyRequest = IDTechPKI.RKI.KeyRequestMarker;
+        private const string KeyVerification = IDTechPKI.RKI.KeyVerificationMarker;
 
         private static readonly object sync = new object();
         private static HttpListener listener;
         private static readonly List<string> serials = new List<string>();
+        /// <summary>Readers whose IDG2_URL verification the services answer with their retry reply.</summary>
+        private static readonly List<string> retrySerials = new List<string>();
         private static readonly Dictionary<string, string[]> users = new Dictionary<string, string[]>();
 
         private static readonly string[] symmetricPrefixes =
@@ -39,6 +43,8 @@ namespace KeyInjectionServices
         {
             "CGN~", "CGN3~", "CGN3R~", "KSN=", "ika0rd03", "ika0rd02", "ika0rd06", "020202F2", "020702F7", "803C000000", ""
         };
+        /// <summary>The closing rounds told by prefix; CALE's and IDG's are told by their data.</summary>
+        private static readonly string[] verificationPrefixes = { "<VERIFY><KSN>", "ika0rd06", "803C000000" };
 
         /// <summary>The address the services listen on.</summary>
         private static string baseAddress;
@@ -86,6 +92,10 @@ namespace KeyInjectionServices
                     if (words.Length > 1 && words[0] == "serial")
                     {
                         serials.Add(words[1]);
+                        if (words.Length > 2 && words[2] == "retry")
+                        {
+                            retrySerials.Add(words[1]);
+                        }
                     }
                     else if (words.Length > 1 && words[0] == "user")
                     {
@@ -149,11 +159,18 @@ namespace KeyInjectionServices
             string serial = serials.FirstOrDefault(s => rest.StartsWith(s));
             if (serial == null)
             {
-                reply = Failure(prefix);
+                reply = Failure(prefix, "UNKNOWN SERIAL");
+                return 200;
+            }
+            string data = rest.Substring(serial.Length);
+            // The services' own key data coming back means that the reader verified nothing.
+            if ((verificationPrefixes.Contains(prefix) || data.StartsWith(KeyDataMarker)) && !data.StartsWith(KeyVerification))
+            {
+                reply = Failure(prefix, "NOT VERIFIED");
                 return 200;
             }
             bool manufacturing = host == "api.rkitest.com" || (host == "rku.id.tech" && (path.EndsWith("/rkw.php") || path.EndsWith("/API_Local")));
-            reply = Success(prefix, serial, rest.Substring(serial.Length), manufacturing);
+            reply = Success(prefix, serial, data, manufacturing);
             return 200;
         }
 
@@ -191,14 +208,14 @@ namespace KeyInjectionServices
                 case "020702F7":
                     return "0000" + Fill("0", 22) + hash.Substring(0, 6) + KeyDataMarker + data;
                 case "803C000000":
-                    return "0000" + hash;
+                    return retrySerials.Contains(serial) ? "0001" + "Error: Retry API " + Fill("0", 6) + hash : "0000" + hash;
                 case "":
-                    // IDG: the CSK, then the reader's key request, then the key data coming back.
+                    // IDG: the CSK, then the reader's key request, then its verification answer.
                     if (data.StartsWith(KeyRequest))
                     {
                         return "00" + hash.Substring(0, 8) + KeyDataMarker + data;
                     }
-                    if (data.StartsWith(KeyDataMarker))
+                    if (data.StartsWith(KeyVerification))
                     {
                         return "00" + hash;
                     }
@@ -209,7 +226,7 @@ namespace KeyInjectionServices
                     {
                         return "0000" + KeyDataMarker + hash.Substring(0, 33);
                     }
-                    if (data.StartsWith(KeyDataMarker))
+                    if (data.StartsWith(KeyVerification))
                     {
                         return "00" + hash.Substring(0, 39);
                     }
@@ -233,10 +250,9 @@ namespace KeyInjectionServices
             }
         }
 
-        /// <summary>The reply to an unknown reader, long enough for what its exchange reads.</summary>
-        private static string Failure(string prefix)
+        /// <summary>The failure reply with the given text, long enough for what its exchange reads.</summary>
+        private static string Failure(string prefix, string text)
         {
-            const string text = "UNKNOWN SERIAL";
             switch (prefix)
             {
                 case "CGN~":

@@ -75,6 +75,16 @@ namespace RKIWeb.Tests
         }
 
         [Fact]
+        public void ProcessRKIPKI2_URL_RetryReply_ReturnsTheServersBlock()
+        {
+            Connect(IDT_DEVICE_Types.IDT_DEVICE_VP5300, Idg);
+            string rkmsBB = "", log = "", webURL = "";
+
+            Assert.True(API.ProcessRKIPKI2_URL(Idg, RetrySerial, TestCSK, TestCEK, ref rkmsBB, ref log, ref webURL), log);
+            Assert.Matches("^[0-9A-F]{64}$", rkmsBB);
+        }
+
+        [Fact]
         public void ProcessRKIPKI2_WithoutCEK_RunsIdgWithTheManufacturingBlock()
         {
             Connect(IDT_DEVICE_Types.IDT_DEVICE_VP5300, Idg);

@@ -15,6 +15,8 @@ namespace RKIWeb.Tests
     {
         public const string Serial = "723T000001";
         public const string UnknownSerial = "999X000009";
+        /// <summary>A reader whose IDG2_URL verification the services answer with their retry reply.</summary>
+        public const string RetrySerial = "723T000003";
         public static readonly byte[] TestCSK = Encoding.ASCII.GetBytes("TEST CSK CERTIFICATE");
         public static readonly byte[] ProductionCSK = Encoding.ASCII.GetBytes("PROD CSK CERTIFICATE");
         public static readonly byte[] TestCEK = Encoding.ASCII.GetBytes("TEST CEK CERTIFICATE");
