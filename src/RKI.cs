@@ -55,18 +55,18 @@ namespace RKIWeb
             byte[] CMD = new byte[512];
 
             bool succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
-            // The status at characters 9-12 is read only from a successful reply long enough to
-            // hold it; a failed call or a shorter reply gives RETURN_CODE_RESOURCE_UNAVAILABLE.
-            // The same holds at each round trip.
-            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
-            {
-                strOutputLog += rsptxt;
-                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
-            }
+            // A failed call, or a reply too short to hold the status at characters 9-12, gives
+            // RETURN_CODE_RESOURCE_UNAVAILABLE before the status is read. The same holds at each
+            // round trip.
             if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
+            }
+            if (rsptxt.Substring(9, 4) != "0000")
+            {
+                strOutputLog += rsptxt;
+                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
             // first send the key certification request to the device
             strOutputLog += "\r\nGOT NO KEY DATA RESPONSE YET, NEED TO PROCCESS THE KEY CERTICATION REQUEST\r\n";
@@ -143,15 +143,15 @@ namespace RKIWeb
             tmpReqChallenge2 = Common.getHexStringFromBytes(CMD).ToUpper();
             onlyKSN = "KSN=" + serialnum + tmpReqChallenge2;
             succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
-            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
-            {
-                strOutputLog += rsptxt + "\r\n";
-                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
-            }
             if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
+            }
+            if (rsptxt.Substring(9, 4) != "0000")
+            {
+                strOutputLog += rsptxt + "\r\n";
+                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
             strOutputLog += "RECEIVED RESPONSE FROM WEB API\r\n";
             // This time 27 characters are trimmed in total, not 14, so this reply's layout differs
@@ -193,15 +193,15 @@ namespace RKIWeb
             KSN = Common.getHexStringFromBytes(CMD).ToUpper();
             KSN = "KSN=" + serialnum + KSN;
             succeeded = SendToWebAPI(isTest, isMfg, KSN, ref rsptxt);
-            if (succeeded && rsptxt.Length >= 13 && rsptxt.Substring(9, 4) != "0000")
-            {
-                strOutputLog += "\r\nGOT NO ACK FROM KEY EXCHANGE VERIFICATION RESPONSE\r\n";
-                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
-            }
             if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
                 return RETURN_CODE.RETURN_CODE_RESOURCE_UNAVAILABLE;
+            }
+            if (rsptxt.Substring(9, 4) != "0000")
+            {
+                strOutputLog += "\r\nGOT NO ACK FROM KEY EXCHANGE VERIFICATION RESPONSE\r\n";
+                return RETURN_CODE.RETURN_CODE_XML_NO_RESPONSE;
             }
             rsptxt = rsptxt.Substring(13, rsptxt.Length - 27);
             // Only 20 characters at offset 15 of the final reply are returned as the key block.
