@@ -16,16 +16,15 @@ namespace RKIWeb {
         private static RETURN_CODE ProcessRKI_NGA(bool isTest,  bool isMfg,  string serialnum,  string stringCSK, ref string rkmsBB,ref string strOutputLog)
         {
             RKI Rki = new RKI();
-            string StringKM = "_VAk5PuS0uT-OSVvzvcIlWPFw5Fy4KAOt_ocVfVJGec";
             RETURN_CODE retCode;
             // Function ID passed to the string-key request and to the non-Spectrum Pro
             // verification. Spectrum Pro devices use a different ID.
-            string strFunctionID = StringKM;
-            bool bNeedAsByte = (0 != 0);
+            string strFunctionID = "_VAk5PuS0uT-OSVvzvcIlWPFw5Fy4KAOt_ocVfVJGec";
+            bool bNeedAsByte = false;
             if (IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM_PRO)
             {
                 strFunctionID = "hsk5OE70MZzuhmLh_ohkX3CjZqhs_TpybCOzC1u7JJs";
-                bNeedAsByte = (0 == 1);
+                bNeedAsByte = false;
             }
 
             string strSend;
@@ -58,9 +57,9 @@ namespace RKIWeb {
             // Payload layout: characters 2 to 33 are a 32-character value kept for the string-key
             // request, and everything from 34 on is a hex command for the device. For example, a
             // 100-character payload gives a 66-character command, which is 33 bytes.
-            string ucValue8 = strWSReturnValue.Substring(2, 32);
-            string ucValue9 = strWSReturnValue.Substring(34, strWSReturnValue.Length - 34);
-            byte[] ucValue10 = Common.getByteArray(ucValue9);
+            string stringKeyValue = strWSReturnValue.Substring(2, 32);
+            string deviceCommand = strWSReturnValue.Substring(34, strWSReturnValue.Length - 34);
+            byte[] deviceCommandBytes = Common.getByteArray(deviceCommand);
 
             int iExtendedResponseLength = 0;
             if (bNeedAsByte)
@@ -70,16 +69,16 @@ namespace RKIWeb {
 
             // A command shorter than CGN_xml_inc_length is treated as a malformed CGN response and
             // is never sent to the device.
-            if (ucValue10.Length < CGN_xml_inc_length)
+            if (deviceCommandBytes.Length < CGN_xml_inc_length)
             {
                 retCode = RETURN_CODE.RETURN_CODE_KEYREGEN_ERROR_CGN_RESPONSE;
             }
             else
             {
-                ucValue9 = Common.getHexStringFromBytes(ucValue10);
-                ucValue9 = ucValue9.ToUpper();
+                deviceCommand = Common.getHexStringFromBytes(deviceCommandBytes);
+                deviceCommand = deviceCommand.ToUpper();
 
-                retCode = IDTechSDK.IDTechComm.sendCommand(ucValue10, ref ucReturn, false, iExtendedResponseLength, "");
+                retCode = IDTechSDK.IDTechComm.sendCommand(deviceCommandBytes, ref ucReturn, false, iExtendedResponseLength, "");
                 if (retCode == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     // A device reply starting with byte 44 means success. A reply of 4 to 6 bytes
@@ -110,20 +109,20 @@ namespace RKIWeb {
             strResponse = "";
             // The string-key request is built from the 32-character value taken from the CGN
             // reply, together with the function ID chosen above.
-            if (!Rki.cmdStringKeyRequestWithFunctionID(ucValue8, strFunctionID, ref strResponse))
+            if (!Rki.cmdStringKeyRequestWithFunctionID(stringKeyValue, strFunctionID, ref strResponse))
             {
                 strOutputLog = strOutputLog + "generate string key failed >> " + String.Format("0x{0:x4}", (ushort)retCode) + " [FAILED]";
                 return RETURN_CODE.RETURN_CODE_KEYREGEN_ERROR_GENERATE_KEY;
             }
 
-            byte[] strarrResponse = Common.getByteArray(strResponse);
-            int bytes_read2 = CGN_xml_inc_length;
+            byte[] stringKeyCommand = Common.getByteArray(strResponse);
+            int responseLength = CGN_xml_inc_length;
             if (bNeedAsByte)
             {
-                bytes_read2 = CGN_xml_inc_length + 1;
+                responseLength = CGN_xml_inc_length + 1;
             }
 
-            retCode = IDTechSDK.IDTechComm.sendCommand(strarrResponse, ref ucReturn, false, bytes_read2, "");
+            retCode = IDTechSDK.IDTechComm.sendCommand(stringKeyCommand, ref ucReturn, false, responseLength, "");
             string strReturnHex = Common.getHexStringFromBytes(ucReturn);
             if (retCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -174,52 +173,45 @@ namespace RKIWeb {
 
             // The CGN3 payload uses the same layout as the CGN reply. The 32-character value now
             // feeds the verification step, and the rest is the device command.
-            ucValue8 = strWSReturnValue.Substring(2, 32);
-            ucValue9 = strWSReturnValue.Substring(34, strWSReturnValue.Length - 34);
+            stringKeyValue = strWSReturnValue.Substring(2, 32);
+            deviceCommand = strWSReturnValue.Substring(34, strWSReturnValue.Length - 34);
 
             bool bOfflineForMFG = false;
             ucRSend = null;
-            bytes_read2 = CGN_xml_inc_length;
+            responseLength = CGN_xml_inc_length;
             // The Spectrum Pro controller takes the command as a hex string. Other devices receive
             // the decoded bytes and read one extra byte.
             if (IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM_PRO)
             {
                 IDT_SpectrumPro sharedController = IDT_SpectrumPro.SharedController;
-                retCode = sharedController.device_sendDataCommand_ext(ucValue9, false, ref ucRSend, bytes_read2, false);
+                retCode = sharedController.device_sendDataCommand_ext(deviceCommand, false, ref ucRSend, responseLength, false);
             }
             else
             {
-                bytes_read2 = CGN_xml_inc_length + 1;
-                byte[] data = Common.getByteArray(ucValue9);
-                retCode = IDTechSDK.IDTechComm.sendCommand(data, ref ucRSend, false, bytes_read2, "");
+                responseLength = CGN_xml_inc_length + 1;
+                byte[] data = Common.getByteArray(deviceCommand);
+                retCode = IDTechSDK.IDTechComm.sendCommand(data, ref ucRSend, false, responseLength, "");
             }
 
-            bytes_read2 = CGN_xml_inc_length + 1;
+            responseLength = CGN_xml_inc_length + 1;
             if (retCode == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                int len4 = CGN_xml_key_length_offset;
-                bOfflineForMFG = (0 == 1);
-                string strRResponse = Common.getHexStringFromBytes(ucRSend);
+                bOfflineForMFG = false;
 
                 // The device must return 176 at CGN_xml_key_length_offset for the flow to
                 // continue. If the reply is empty or holds any other value there, the method stops
                 // with the prompt-to-go-online code and no further steps run.
                 if (ucRSend.Length != 0)
                 {
-                    string strResp = ucRSend[len4].ToString();
+                    string strResp = ucRSend[CGN_xml_key_length_offset].ToString();
                     if (strResp == "176")
                     {
-                        len4 = CGN_xml_key_length_offset + 1;
-                        string str = ucRSend[len4].ToString();
-                        string str1 = str;
-                        string str2 = "813780";
-                        int num = int.Parse(str1);
-                        string str3 = num.ToString("x6");
-                        if (str2 + str3 == "813782")
+                        string keyLength = ucRSend[CGN_xml_key_length_offset + 1].ToString("x6");
+                        if ("813780" + keyLength == "813782")
                         {
-                            bOfflineForMFG = (0 == 1);
+                            bOfflineForMFG = false;
                         }
-                        bOfflineForMFG = (0 == 0);
+                        bOfflineForMFG = true;
                     }
                 }
                 if (!bOfflineForMFG)
@@ -246,12 +238,12 @@ namespace RKIWeb {
             // same ID used for the string-key request.
             if (IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM_PRO)
             {
-                bOK = Rki.cmdStringKeyVerification(ucValue8, ref strResponse);
+                bOK = Rki.cmdStringKeyVerification(stringKeyValue, ref strResponse);
             }
             else
             {
-                bytes_read2 = CGN_xml_inc_length;
-                bOK = Rki.cmdStringKeyVerificationFunctionID(ucValue8, strFunctionID, ref strResponse);
+                responseLength = CGN_xml_inc_length;
+                bOK = Rki.cmdStringKeyVerificationFunctionID(stringKeyValue, strFunctionID, ref strResponse);
             }
 
             if (!bOK)
@@ -260,19 +252,19 @@ namespace RKIWeb {
                 return RETURN_CODE.RETURN_CODE_KEYREGEN_ERROR_PREPARE_STRING_KEY_VERIFY;
             }
 
-            bytes_read2 = CGN_xml_inc_length;
+            responseLength = CGN_xml_inc_length;
             // The verification command goes by the same device-specific path as the CGN3 command
             // above.
             if (IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_SPECTRUM_PRO)
             {
                 IDT_SpectrumPro sharedController = IDT_SpectrumPro.SharedController;
-                retCode = sharedController.device_sendDataCommand_ext(strResponse, false, ref ucRSend, bytes_read2, false);
+                retCode = sharedController.device_sendDataCommand_ext(strResponse, false, ref ucRSend, responseLength, false);
             }
             else
             {
-                bytes_read2 = CGN_xml_inc_length + 1;
+                responseLength = CGN_xml_inc_length + 1;
                 byte[] data = Common.getByteArray(strResponse);
-                retCode = IDTechSDK.IDTechComm.sendCommand(data, ref ucRSend, false, bytes_read2, "");
+                retCode = IDTechSDK.IDTechComm.sendCommand(data, ref ucRSend, false, responseLength, "");
             }
 
             if (retCode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
