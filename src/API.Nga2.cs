@@ -41,7 +41,7 @@ namespace RKIWeb
         static private RETURN_CODE ProcessRKI_NGA2(Boolean isTest, Boolean isMfg, String serialnum, String stringCSK, String stringCEK, out String rkmsBB, out String strOutputLog) // new RKI format and webservice
         {
             new RKIUtility.RKI();
-            string k1 = "";
+            string keyName = "";
             IDTechSDK.RETURN_CODE rt;
             rkmsBB = "";
             strOutputLog = "";
@@ -98,28 +98,28 @@ namespace RKIWeb
                         else rt = IDTechSDK.RETURN_CODE.RT_ERROR;
                 }
             }
-            if ((int)rt != 0)
+            if (rt != 0)
             {
                 // The code is cast through ushort, so negative SDK codes log as four hex digits.
-                strOutputLog += "\r\nKEY CERTIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "\r\nKEY CERTIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
 
             //construct key exchange block command and send to device
             fileData = "";
-            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(k1, KSN, ref fileData);
-            if ((int)rt != 0)
+            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(keyName, KSN, ref fileData);
+            if (rt != 0)
             {
-                strOutputLog += "KEY EXCHANGE BLOCK CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "KEY EXCHANGE BLOCK CMD SEND TO DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             byte[] cmdRequest = Common.getByteArray(fileData);
             rt = IDTechSDK.IDTechComm.sendCommand(cmdRequest, ref CMD, cmdLog: true);
             // The reader's error code is recovered only when the send itself already failed. This
             // mirrors the certification step above.
-            if ((int)rt != 0)
+            if (rt != 0)
             {
-                strOutputLog += "\r\nKEY EXCHANGE BLOCK CMD RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "\r\nKEY EXCHANGE BLOCK CMD RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 if ((CMD.Length < 2 || CMD[0] != 0xA0))
                 {
                     if (CMD.Length == 1 || CMD.Length == 3 || CMD.Length == 4)
@@ -129,12 +129,12 @@ namespace RKIWeb
                             rt = (IDTechSDK.RETURN_CODE)((CMD[2] << 8) + CMD[3]);
                         }
                     }
-                    strOutputLog += "\r\nKEY EXCHANGE BLOCK CMD RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                    strOutputLog += "\r\nKEY EXCHANGE BLOCK CMD RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 }
             }
-            if ((int)rt != 0)
+            if (rt != 0)
             {
-                strOutputLog += "KEY EXCHANGE BLOCK CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "KEY EXCHANGE BLOCK CMD SEND TO DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             strOutputLog += "\r\nGOT KEY EXCHANGE BLOCK, SEND TO WEB API\r\n";
@@ -159,14 +159,14 @@ namespace RKIWeb
             rsptxt = rsptxt.Substring(13, rsptxt.Length - 27);
             // Characters 15-34 are kept for the later verification command. The block from offset
             // 36 onward is sent to the reader.
-            fileData = rsptxt.Substring(15, 20);
-            KSN = rsptxt.Substring(36, rsptxt.Length - 36);
+            KSN = rsptxt.Substring(15, 20);
+            fileData = rsptxt.Substring(36, rsptxt.Length - 36);
             bool reverseBF = false;
             Byte[] verifyAck = null;
-            rt = IDT_SpectrumPro.SharedController.device_sendDataCommand_ext(KSN, reverseBF, out verifyAck);
-            if ((int)rt != 0)
+            rt = IDT_SpectrumPro.SharedController.device_sendDataCommand_ext(fileData, reverseBF, out verifyAck);
+            if (rt != 0)
             {
-                strOutputLog += "KEY EXCHANGE VERIFICATION KEY EXCHANGE FAILED AT DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "KEY EXCHANGE VERIFICATION KEY EXCHANGE FAILED AT DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             bool verified = false;
@@ -175,24 +175,24 @@ namespace RKIWeb
             if (!verified)
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
 
-            KSN = "";
-            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(k1, fileData, ref KSN);
-            if ((int)rt != 0)
+            fileData = "";
+            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(keyName, KSN, ref fileData);
+            if (rt != 0)
             {
-                strOutputLog += "KEY EXCHANGE VERIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "KEY EXCHANGE VERIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             // CMD is replaced by the verification reply, which is what the third request carries.
-            rt = IDT_SpectrumPro.SharedController.device_sendDataCommand_ext(KSN, reverseBF, out CMD);
-            if ((int)rt != 0)
+            rt = IDT_SpectrumPro.SharedController.device_sendDataCommand_ext(fileData, reverseBF, out CMD);
+            if (rt != 0)
             {
-                strOutputLog += "KEY EXCHANGE VERIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((int)(ushort)rt).ToString("X4") + "\r\n";
+                strOutputLog += "KEY EXCHANGE VERIFICATION CMD SEND TO DEVICE RET CODE: 0X" + ((ushort)rt).ToString("X4") + "\r\n";
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             strOutputLog += "GOT KEY EXCHANGE VERIFICATION RESPONSE\r\n";
-            KSN = Common.getHexStringFromBytes(CMD).ToUpper();
-            KSN = "KSN=" + serialnum + KSN;
-            succeeded = SendToWebAPI(isTest, isMfg, KSN, ref rsptxt);
+            fileData = Common.getHexStringFromBytes(CMD).ToUpper();
+            onlyKSN = "KSN=" + serialnum + fileData;
+            succeeded = SendToWebAPI(isTest, isMfg, onlyKSN, ref rsptxt);
             if (!succeeded || rsptxt.Length < 13)
             {
                 strOutputLog += rsptxt;
