@@ -15,10 +15,10 @@ namespace RKIWeb
             string strCommand = "0000";
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            string _stringBB = strCommand; string _stringRR = ""; string _stringDB = "";
-            byte[] _stringMC;
+            string _stringBB = strCommand; string _deviceData = ""; string _stringDB = "";
+            byte[] _commandBytes;
             byte[] _byteResponse = new byte[1024 + 512 + 256 + 128 + 2 + 1 + 2 + 1 + 128];
-            string _responseXml = "";
+            string _request = "";
             byte[] _OutputResponse = null;
             string _resultDescription = "";
 
@@ -27,7 +27,6 @@ namespace RKIWeb
 
 
             ushort responseStartIndex = 0;
-            responseStartIndex++;
 
             {
                 string bdkCSKString = Common.getHexStringFromBytes(certCSK);
@@ -37,13 +36,13 @@ namespace RKIWeb
                     bdkCEKString = Common.getHexStringFromBytes(certCEK).ToUpper();
                 }
 
-                _responseXml = "<PublicKey><KeyType>"
+                _request = "<PublicKey><KeyType>"
                  + serialnum
                  + bdkCSKString.ToUpper()
                  + "</CSK><CEK>"
                  + bdkCEKString;
 
-                if (!PostRKICALE(isTest, _responseXml, ref _resultDescription))
+                if (!PostRKICALE(isTest, _request, ref _resultDescription))
                 {
                     strOutputLog = strOutputLog + _resultDescription + "\r\n";
                     strOutputLog = strOutputLog + "Server Error\r\n";
@@ -77,12 +76,12 @@ namespace RKIWeb
                         _stringDB = _resultDescription.Substring(8 + 2, 64 + 2);
                         // The reader command is everything from offset 80 (64 + 8 + 4 + 2 + 2) to
                         // the end, so a payload of exactly 80 characters yields an empty command.
-                        _stringRR = _resultDescription.Substring(64 + 8 + 4 + 2 + 2, _resultDescription.Length - 64 - 8 - 4 - 2 - 2);
+                        _deviceData = _resultDescription.Substring(64 + 8 + 4 + 2 + 2, _resultDescription.Length - 64 - 8 - 4 - 2 - 2);
 
-                        _stringMC = Common.getByteArray(_stringRR);
+                        _commandBytes = Common.getByteArray(_deviceData);
                         // The server's command is passed to the reader before the key request is
                         // built; the reader must accept it, or no key request is made.
-                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("F8")[0], _stringMC, ref _OutputResponse, 0);
+                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("F8")[0], _commandBytes, ref _OutputResponse, 0);
                         if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
                             strOutputLog = strOutputLog + "Failed to call F8 from MBED or APK: " + String.Format("0x{0:X}", (UInt16)rt) + "\r\n";
@@ -93,10 +92,10 @@ namespace RKIWeb
                             strOutputLog = strOutputLog + "F8 from MBED or APK success\r\n";
                         }
 
-                        _stringRR = "";
+                        _deviceData = "";
                         // _stringBB is still "0000" here and is never changed before this call or
                         // the verification call.
-                        rt = IDTechPKI.RKI.Create_KeyRequestCommandString(_stringBB, _stringDB, ref _stringRR);
+                        rt = IDTechPKI.RKI.Create_KeyRequestCommandString(_stringBB, _stringDB, ref _deviceData);
 
 
                         if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -105,11 +104,11 @@ namespace RKIWeb
                             return false;
                         }
 
-                        _stringMC = Common.getByteArray(_stringRR);
+                        _commandBytes = Common.getByteArray(_deviceData);
                         // _byteResponse is reused for every reader reply, and its hex form is sent
                         // to the server in the KEYING request.
-                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("CF")[0], _stringMC, ref _byteResponse, 0);
-                        _stringRR = Common.getHexStringFromBytes(_byteResponse).ToUpper();
+                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("CF")[0], _commandBytes, ref _byteResponse, 0);
+                        _deviceData = Common.getHexStringFromBytes(_byteResponse).ToUpper();
 
                         if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
@@ -121,12 +120,12 @@ namespace RKIWeb
                             strOutputLog = strOutputLog + "CF from MBED or APK success\r\n";
                         }
 
-                        _responseXml = "<KEYING><KSN>"
+                        _request = "<KEYING><KSN>"
                                        + serialnum
-                                       + _stringRR;
+                                       + _deviceData;
                         // On a KEYING failure only the server text is logged, with no line break,
                         // unlike the first request.
-                        if (PostRKICALE(isTest, _responseXml, ref _resultDescription) == false) //FAIL
+                        if (PostRKICALE(isTest, _request, ref _resultDescription) == false) //FAIL
                         {
                             strOutputLog = strOutputLog + _resultDescription;
                             return false;
@@ -143,19 +142,19 @@ namespace RKIWeb
                         // give the DB value and the reader command for the key load.
                         _resultDescription = _resultDescription.Substring(responseStartIndex, _resultDescription.Length - responseStartIndex);
                         _stringDB = _resultDescription.Substring(8 + 2, 64 + 2);
-                        _stringRR = _resultDescription.Substring(64 + 8 + 4 + 2 + 2, _resultDescription.Length - 64 - 8 - 4 - 2 - 2);
+                        _deviceData = _resultDescription.Substring(64 + 8 + 4 + 2 + 2, _resultDescription.Length - 64 - 8 - 4 - 2 - 2);
 
-                        _stringMC = Common.getByteArray(_stringRR);
+                        _commandBytes = Common.getByteArray(_deviceData);
 
-                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("44")[0], _stringMC, ref _byteResponse, 0);
+                        rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("44")[0], _commandBytes, ref _byteResponse, 0);
                         if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
                             // After a successful load the log line is written first, then
-                            // _stringRR is overwritten with the reader's reply.
-                            _stringRR = "<Send 5444 To MBED or APK Sucess!>";
-                            strOutputLog = strOutputLog + _stringRR + "\r\n";
-                            _stringRR = Common.getHexStringFromBytes(_byteResponse);
-                            _stringRR = _stringRR.ToUpper();
+                            // _deviceData is overwritten with the reader's reply.
+                            _deviceData = "<Send 5444 To MBED or APK Sucess!>";
+                            strOutputLog = strOutputLog + _deviceData + "\r\n";
+                            _deviceData = Common.getHexStringFromBytes(_byteResponse);
+                            _deviceData = _deviceData.ToUpper();
                         }
                         else
                         {
@@ -163,25 +162,25 @@ namespace RKIWeb
                             return false;
                         }
 
-                        _stringRR = "";
+                        _deviceData = "";
                         // The verification command built here is sent with the D4 request; the
                         // reader's D4 reply is what goes to the server.
-                        rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(_stringBB, _stringDB, ref _stringRR);
+                        rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(_stringBB, _stringDB, ref _deviceData);
                         if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                         {
                             strOutputLog = strOutputLog + "Generate 5452 For Dynapro Fail: " + String.Format("0x{0:X}", (UInt16)rt) + "\r\n";
                             return false;
                         }
-                        _stringMC = Common.getByteArray(_stringRR);
+                        _commandBytes = Common.getByteArray(_deviceData);
 
                         {
-                            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("D4")[0], _stringMC, ref _byteResponse, 0);
+                            rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("C6")[0], Common.getByteArray("D4")[0], _commandBytes, ref _byteResponse, 0);
                             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                             {
-                                _stringRR = "Get D4 Success.";
-                                strOutputLog = strOutputLog + _stringRR + "\r\n";
-                                _stringRR = Common.getHexStringFromBytes(_byteResponse);
-                                _stringRR = _stringRR.ToUpper();
+                                _deviceData = "Get D4 Success.";
+                                strOutputLog = strOutputLog + _deviceData + "\r\n";
+                                _deviceData = Common.getHexStringFromBytes(_byteResponse);
+                                _deviceData = _deviceData.ToUpper();
                             }
                             else
                             {
@@ -192,8 +191,8 @@ namespace RKIWeb
 
                         // The VERIFY request carries the serial number followed by the reader's D4
                         // reply in hex.
-                        _responseXml = "<VERIFY><KSN>" + serialnum + _stringRR;
-                        if (PostRKICALE(isTest, _responseXml, ref _resultDescription) == false) //FAIL
+                        _request = "<VERIFY><KSN>" + serialnum + _deviceData;
+                        if (PostRKICALE(isTest, _request, ref _resultDescription) == false) //FAIL
                         {
                             strOutputLog = strOutputLog + _resultDescription;
                             return false;
@@ -221,7 +220,7 @@ namespace RKIWeb
 
         public static bool ProcessRKIPKI(DEVICE_PROTOCOL_Types prottype, string serialnum, byte[] certCSK, ref string rkmsBB, ref string strOutputLog)
         {
-            bool blSucc = false; ;
+            bool blSucc = false;
             // Whether the certificate is a test one decides which server is used.
             bool isTestCert = IDTechPKI.RKI.isTestCert(certCSK);
             string bdkCSKString = Common.getHexStringFromBytes(certCSK).ToUpper();
@@ -246,13 +245,13 @@ namespace RKIWeb
 
         public static bool ProcessRKIPKI2(DEVICE_PROTOCOL_Types prottype, string serialnum, byte[] certCSK, byte[] certCEK, ref string rkmsBB, ref string strOutputLog)
         {
-            string webim = string.Empty;
-            return ProcessRKIPKI2_URL(prottype, serialnum, certCSK, certCEK, ref rkmsBB, ref strOutputLog, ref webim);
+            string webURL = string.Empty;
+            return ProcessRKIPKI2_URL(prottype, serialnum, certCSK, certCEK, ref rkmsBB, ref strOutputLog, ref webURL);
         }
         public static bool ProcessRKIPKI2_URL(DEVICE_PROTOCOL_Types prottype, string serialnum, byte[] certCSK, byte[] certCEK, ref string rkmsBB, ref string strOutputLog, ref string webURL)
         {
             bool blSucc = false;
-            bool isProduction = true;
+            bool isMfg = true;
             bool isTestCert = IDTechPKI.RKI.isTestCert(certCSK);
 
             string bdkCSKString = Common.getHexStringFromBytes(certCSK).ToUpper();
@@ -265,15 +264,15 @@ namespace RKIWeb
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (prottype == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_DYNA)
-                rt = ProcessRKI_NGA(isTestCert, isProduction, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
+                rt = ProcessRKI_NGA(isTestCert, isMfg, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
             else
             {
                 // IDG devices take the CEK path only when a CEK is present; otherwise they fall
                 // back to the CSK-only flow, and the URL is not passed on.
                 if (string.IsNullOrEmpty(bdkCEKString))
-                    rt = ProcessRKI_IDG(isTestCert, isProduction, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
+                    rt = ProcessRKI_IDG(isTestCert, isMfg, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
                 else
-                    rt = ProcessRKI_IDG2_URL(isTestCert, isProduction, serialnum, bdkCSKString, bdkCEKString, ref rkmsBB, ref strOutputLog, ref webURL);
+                    rt = ProcessRKI_IDG2_URL(isTestCert, isMfg, serialnum, bdkCSKString, bdkCEKString, ref rkmsBB, ref strOutputLog, ref webURL);
             }
 
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -291,11 +290,8 @@ namespace RKIWeb
         {
             bool blSucc = false;
             bool isTestMode = IDTechPKI.RKI.isTestCert(certCSK);
-            // isProduction holds the isTestCert result: a test certificate prints TEST and
-            // passes true, the test flag, as the first flag below.
-            bool isProduction = isTestMode;
 
-            if (isProduction)
+            if (isTestMode)
                 strOutputLog += "RKI Mode:TEST";
             else
                 strOutputLog += "RKI Mode:Production";
@@ -304,14 +300,10 @@ namespace RKIWeb
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (prottype == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_DYNA)
-                rt = ProcessRKI_NGA(isProduction, false, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
+                rt = ProcessRKI_NGA(isTestMode, false, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog);
             else
             {
-                var t = ProcessRKI_IDG_URL(isProduction, false, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog, ref webURL);
-
-               
-                rt = t;
-
+                rt = ProcessRKI_IDG_URL(isTestMode, false, serialnum, bdkCSKString, ref rkmsBB, ref strOutputLog, ref webURL);
             }
 
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
