@@ -30,7 +30,7 @@ namespace RKIWeb
             rkmsBB = "";
             byte[] getResponse2 = null;
             byte[] getKeyResponse2 = new byte[167];
-            string url = "";
+            string deviceData = "";
 
             string vivoCmdString = "", tempString = "", logString;
             byte[] vivoCmdData;
@@ -57,33 +57,33 @@ namespace RKIWeb
                 return RETURN_CODE.ERROR_WEB_RETURN_FAIL;
             }
 
-            int checkwhereom = 20; //default
-            int countom = 0;
+            int payloadOffset = 20; //default
+            int ceTerminalIdLength = 0;
             if (isMfg) //mamufuacturer
             {
                 // A manufacturer reply holds a three-digit ASCII length at offset 20, followed by
                 // the CE terminal ID. For example, "007" means the ID covers characters 23 to 29,
                 // so key info starts at 30. Non-digit text makes int.Parse throw.
                 asciiCount = tempString.Substring(20, 3);
-                countom = int.Parse(asciiCount);
-                ceTerminalId = tempString.Substring(20+3, countom);
-                checkwhereom = 20 + 3 + countom; //If there is a change of position, recalculate
+                ceTerminalIdLength = int.Parse(asciiCount);
+                ceTerminalId = tempString.Substring(20+3, ceTerminalIdLength);
+                payloadOffset = 20 + 3 + ceTerminalIdLength; //If there is a change of position, recalculate
             }
 
             strOutputLog += "Web API Return OK" + Environment.NewLine;
 
             // The first 16 characters after the header are key info, and everything after them is
             // hex command data for the device.
-            tempString = tempString.Substring(checkwhereom, tempString.Length - checkwhereom);
+            tempString = tempString.Substring(payloadOffset, tempString.Length - payloadOffset);
             keyInfo = tempString.Substring(0, 16);
-            url = tempString.Substring(16, tempString.Length - 16);
+            deviceData = tempString.Substring(16, tempString.Length - 16);
              
             //Send the EMV Command to Device. Call IDT_Device SDK for getKey
-            vivoCmdData = Common.getByteArray(url);
+            vivoCmdData = Common.getByteArray(deviceData);
             IDT_Device dev = IDT_Device.SharedController;
             // Only the first byte of each converted hex string is passed as the command and
             // subcommand, and every device call uses the same nVivoCmd.
-            RETURN_CODE rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("45457265")[0], vivoCmdData, ref getResponse2, nVivoCmd, false, "");
+            RETURN_CODE rt = dev.device_sendVivoCommandP2_ext(Common.getByteArray("51")[0], Common.getByteArray("45457265")[0], vivoCmdData, ref getResponse2, nVivoCmd, false, "");
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "EMV command error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;
@@ -94,19 +94,19 @@ namespace RKIWeb
             if (isMfg) strOutputLog += "CETerminalID: " + ceTerminalId + Environment.NewLine;
  
             //Create RKI CreateKeyReceipt String
-            url = "";
-            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(keyName, keyInfo, ref url);
+            deviceData = "";
+            rt = IDTechPKI.RKI.Create_KeyRequestCommandString(keyName, keyInfo, ref deviceData);
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Create_KeyRequest error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;
                 return RETURN_CODE.ERROR_CREATE_KEYRECEIPT;
             }
 
-            vivoCmdData = Common.getByteArray(url);
-            rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("4553")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
+            vivoCmdData = Common.getByteArray(deviceData);
+            rt = dev.device_sendVivoCommandP2_ext(Common.getByteArray("51")[0], Common.getByteArray("4553")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
             // The response is converted to hex before rt is checked. On failure the converted text
             // is discarded.
-            url = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
+            deviceData = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Create_KeyRequest error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;
@@ -116,7 +116,7 @@ namespace RKIWeb
             strOutputLog += "BDK RCPT: " + Environment.NewLine;
 
             //Send Token
-            logString = StringConstants.WEB_LOCATE_PATH + serialnum + url;
+            logString = StringConstants.WEB_LOCATE_PATH + serialnum + deviceData;
 
             if (!SendToWebAPI(isTest, isMfg, logString, ref tempString))
             {
@@ -139,15 +139,15 @@ namespace RKIWeb
             // keyInfo is replaced here, so the verification string built later uses the key info
             // from this second reply, not the first.
             keyInfo = tempString.Substring(0, 16);
-            url = tempString.Substring(16, tempString.Length - 16);
+            deviceData = tempString.Substring(16, tempString.Length - 16);
 
             //Inject the key into the device
-            vivoCmdData = Common.getByteArray(url);
-            rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("45457265")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
+            vivoCmdData = Common.getByteArray(deviceData);
+            rt = dev.device_sendVivoCommandP2_ext(Common.getByteArray("51")[0], Common.getByteArray("45457265")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
             if (rt == RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Key injection command OK" + Environment.NewLine;
-                url = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
+                deviceData = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
             }
             else
             {
@@ -156,16 +156,16 @@ namespace RKIWeb
             }
 
             //Create RKI Key Verification String
-            url = "";
-            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(keyName, keyInfo, ref url);
+            deviceData = "";
+            rt = IDTechPKI.RKI.Create_KeyVerificationCommandString(keyName, keyInfo, ref deviceData);
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Create_KeyVerification error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;
                 return RETURN_CODE.ERROR_CREATE_KEYRECEIPT;
             }
 
-            vivoCmdData = Common.getByteArray(url);
-            rt = dev.device_sendVivoCommandP2_ext((byte)(Common.getByteArray("51")[0]), Common.getByteArray("4556")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
+            vivoCmdData = Common.getByteArray(deviceData);
+            rt = dev.device_sendVivoCommandP2_ext(Common.getByteArray("51")[0], Common.getByteArray("4556")[0], vivoCmdData, ref getKeyResponse2, nVivoCmd, false, "");
             if (rt != RETURN_CODE.RETURN_CODE_OK)
             {
                 strOutputLog += "Key verification command error, response error is " + string.Format("{0:X}", (ushort)rt) + Environment.NewLine;
@@ -174,10 +174,10 @@ namespace RKIWeb
 
             // The reader's verification reply is sent to the web service next as the receipt.
             strOutputLog += "Request KeyInjection token, one time token for injection key only" + Environment.NewLine;
-            url = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
+            deviceData = Common.getHexStringFromBytes(getKeyResponse2).ToUpper();
 
             //Send verification receipt
-            vivoCmdString = StringConstants.WEB_LOCATE_PATH + serialnum + url;
+            vivoCmdString = StringConstants.WEB_LOCATE_PATH + serialnum + deviceData;
 
             if (!SendToWebAPI(isTest, isMfg, vivoCmdString, ref tempString))
             {
