@@ -96,7 +96,7 @@ namespace RKIWeb
         {
             bool bRet = false;
 
-            string strStatus = "", strResult = "";
+            string postIP = "", strResult = "";
 
             strOutputLog = "";
 
@@ -104,7 +104,6 @@ namespace RKIWeb
 
             // Save the KSN/KSI from the deviceInfo (if we have it)
             byte[] response = new byte[255];
-            byte[] query = new byte[255];
 
             string qry_KSN = "0305F9040200";
             byte[] bytesDevice = Common.getByteArray(qry_KSN);
@@ -134,9 +133,9 @@ namespace RKIWeb
                 rkiCommand = "0328" + serialnum + strKSN + KSID;
             }
 
-            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref strStatus, ref strResult);
+            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref postIP, ref strResult);
 
-            strOutputLog = string.Concat(new string[] { strOutputLog, "Result: ", strStatus, "\r\n", "\r\n" });
+            strOutputLog = string.Concat(new string[] { strOutputLog, "Result: ", postIP, "\r\n", "\r\n" });
 
             if (!bRet || string.IsNullOrEmpty(strResult))
             {
@@ -173,7 +172,7 @@ namespace RKIWeb
             strResult = "";
             rkiCommand = "0329" + serialnum + strKSN;
 
-            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref strStatus, ref strResult);
+            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref postIP, ref strResult);
             if (!bRet || string.IsNullOrEmpty(strResult))
             {
                 strOutputLog += strResult + "\r\n";
@@ -208,7 +207,7 @@ namespace RKIWeb
             strResult = "";
             rkiCommand = "0330" + serialnum + strKSN;
 
-            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref strStatus, ref strResult);
+            bRet = ProcessSymmetricRKI(isTest, rkiCommand, ref postIP, ref strResult);
             if (!bRet || string.IsNullOrEmpty(strResult))
             {
                 strOutputLog += strResult + "\r\n";

@@ -17,7 +17,7 @@ namespace RKIWeb
         private static bool ProcessRKIRevB(bool isTest, bool isQA, string serialnum, string KSID, ref string strOutputLog)
         {
             bool rc = false;
-            string kbpk = "";
+            string postIP = "";
             string response_desc = "";
             // The log is cleared on entry, so it only ever describes this run.
             strOutputLog = "";
@@ -148,14 +148,14 @@ namespace RKIWeb
             // isQA chooses the QA exchange, and isTest is passed through to either exchange.
             if (isQA)
             {
-                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref postIP, ref response_desc);
             }
             else
             {
-                rc = ProcessSymmetricRKI(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKI(isTest, strTestLive, ref postIP, ref response_desc);
             }
-            // kbpk from the first exchange is placed before any text already in the log.
-            strOutputLog = "INFO: " + kbpk + "\r\n" + strOutputLog + "\r\n";
+            // The address of the first exchange goes before any text already in the log.
+            strOutputLog = "INFO: " + postIP + "\r\n" + strOutputLog + "\r\n";
             // A false result or an empty reply both end the run. An empty reply adds only a blank
             // line to the log.
             if ((rc == false) || (string.IsNullOrEmpty(response_desc)))
@@ -166,8 +166,8 @@ namespace RKIWeb
             // The upper-cased server reply must start with the upper-cased request prefix plus
             // "00". "rkirevb_serial=" is 15 characters, so 15 + 2 = 17. Substring throws if the
             // reply is shorter than 17 characters, which the empty check above does not cover.
-            string ksid = response_desc.Substring(0, 17);
-            if (ksid != (strNum.ToUpper() + "00"))
+            string replyPrefix = response_desc.Substring(0, 17);
+            if (replyPrefix != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += response_desc + "\r\n";
                 return false;
@@ -218,11 +218,11 @@ namespace RKIWeb
             strTestLive = strNum + serialnum + strEKSN;
             if (isQA)
             {
-                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref postIP, ref response_desc);
             }
             else
             {
-                rc = ProcessSymmetricRKI(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKI(isTest, strTestLive, ref postIP, ref response_desc);
             }
             Common.pause(500);
             if ((rc == false) || (string.IsNullOrEmpty(response_desc)))
@@ -233,8 +233,8 @@ namespace RKIWeb
 
             // "HashId=" is 7 characters plus "00", giving 9. Anything after these 9 characters is
             // the payload for the second reader command.
-            ksid = response_desc.Substring(0, 9);
-            if (ksid != (strNum.ToUpper() + "00"))
+            replyPrefix = response_desc.Substring(0, 9);
+            if (replyPrefix != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += "ERROR: unexpected ksid.\r\n";
                 return false;
@@ -284,11 +284,11 @@ namespace RKIWeb
             strTestLive = strNum + serialnum + strEKSN;
             if (isQA)
             {
-                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKIQA(isTest, strTestLive, ref postIP, ref response_desc);
             }
             else
             {
-                rc = ProcessSymmetricRKI(isTest, strTestLive, ref kbpk, ref response_desc);
+                rc = ProcessSymmetricRKI(isTest, strTestLive, ref postIP, ref response_desc);
             }
             if ((rc == false) || (string.IsNullOrEmpty(response_desc)))
             {
@@ -297,8 +297,8 @@ namespace RKIWeb
             }
             // "lf=" is 3 characters plus "00", giving 5. On a mismatch only the text after the
             // first 5 characters is logged, so a reply shorter than 5 characters throws here.
-            ksid = response_desc.Substring(0, 5);
-            if (ksid != (strNum.ToUpper() + "00"))
+            replyPrefix = response_desc.Substring(0, 5);
+            if (replyPrefix != (strNum.ToUpper() + "00"))
             {
                 strOutputLog += response_desc.Substring(5, response_desc.Length - 5) + "\r\n";
                 return false;
