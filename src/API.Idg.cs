@@ -15,7 +15,6 @@ namespace RKIWeb
             RKIUtility.RKI rki = new RKIUtility.RKI();
             
             IDTechSDK.RETURN_CODE returnCode;
-            string commandString = "0102011801B1010A007F0200120173057EEB43F3031974D476FC80B133AF461084452C05EE4F1F3BDF07EC3F9B7DCB157512A207A625B71A60F497B97EB3";
             string sequenceID = "";
             string keyID = "";
             byte[] commandBytes = null;
@@ -26,12 +25,12 @@ namespace RKIWeb
             rkmsBB = "";
             int offset = 0;
 
-            string b64data = serialnum + stringCSK;
+            string request = serialnum + stringCSK;
             string resultB64 = "";
             // The first request carries the serial number followed by the CSK string. When
             // SendToWebAPI fails, apiResponse holds the error text and is written to the log as
             // is.
-            bool result = SendToWebAPI(isTest, isMfg, b64data, ref apiResponse);
+            bool result = SendToWebAPI(isTest, isMfg, request, ref apiResponse);
             if (false == result)
             {
                 strOutputLog = strOutputLog + apiResponse + "\r\n";
@@ -42,7 +41,7 @@ namespace RKIWeb
             string status = apiResponse.Substring(0, 2);
             if (status != "00")
             {
-                strOutputLog = strOutputLog + apiResponse.Substring(0, apiResponse.Length) + "\r\n";
+                strOutputLog = strOutputLog + apiResponse + "\r\n";
                 strOutputLog = strOutputLog + "ERROR:\tUnknown status code returned from API...";
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_ENCRYPTION_INVALID_INPUT;
             }
@@ -116,8 +115,8 @@ namespace RKIWeb
 
             // Post Key Request to Portal Server
 
-            b64data = serialnum + verifyLabel;
-            result = SendToWebAPI(isTest, isMfg, b64data, ref apiResponse);
+            request = serialnum + verifyLabel;
+            result = SendToWebAPI(isTest, isMfg, request, ref apiResponse);
             if (!result)
             {
                 strOutputLog = strOutputLog + apiResponse;
@@ -128,7 +127,7 @@ namespace RKIWeb
             status = apiResponse.Substring(0, 2);
             if (status != "00")
             {
-                strOutputLog = strOutputLog + apiResponse.Substring(0, apiResponse.Length) + "\r\n";
+                strOutputLog = strOutputLog + apiResponse + "\r\n";
                 strOutputLog = strOutputLog + "ERROR:\tUnknown status code returned from API...";
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_ENCRYPTION_INVALID_INPUT;
             }
@@ -180,8 +179,8 @@ namespace RKIWeb
             verifyLabel = Common.getHexStringFromBytes(returnData);
             verifyLabel = verifyLabel.ToUpper();
 
-            b64data = serialnum + verifyLabel;
-            result = SendToWebAPI(isTest, isMfg, b64data, ref apiResponse);
+            request = serialnum + verifyLabel;
+            result = SendToWebAPI(isTest, isMfg, request, ref apiResponse);
             if (!result)
             {
                 strOutputLog = strOutputLog + apiResponse;
@@ -204,7 +203,7 @@ namespace RKIWeb
             status = apiResponse.Substring(offset, 2);
             if (status != "00")
             {
-                strOutputLog = strOutputLog + apiResponse.Substring(0, apiResponse.Length) + "\r\n";
+                strOutputLog = strOutputLog + apiResponse + "\r\n";
                 strOutputLog = strOutputLog + "ERROR:\tUnknown status code returned from API...";
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_DO_ENCRYPTION_INVALID_INPUT;
             }

@@ -33,7 +33,6 @@ namespace RKIWeb
                 // Passed by ref to the device calls, so the SDK may replace this buffer. Always
                 // read it after a call, never assume it is still the 512-byte array.
                 byte[] dataIn = new byte[512];
-                string stringWebServerResponse = "";
                 byte[] dataInRespId = null;
                 string stringWebServerResponsePKI = "";
                 rkmsBB = "";
@@ -66,7 +65,7 @@ namespace RKIWeb
                 
                 /*** Successful End Secure Task ***/
                 inTextOffset = 12;
-                int varLen = 00;
+                int varLen = 0;
 
                 if (isMfg)
                 {
@@ -74,8 +73,7 @@ namespace RKIWeb
                     // follow the ID. For example, "05ABCDE" gives varLen 5 and moves inTextOffset
                     // from 12 to 19. A non-numeric length throws FormatException.
                     varLen = int.Parse(stringWebServerResponsePKI.Substring(inTextOffset, 2));
-                    string stringRespData = stringWebServerResponsePKI.Substring(inTextOffset + 2, varLen);
-                    stringOrder = stringRespData;
+                    stringOrder = stringWebServerResponsePKI.Substring(inTextOffset + 2, varLen);
                     inTextOffset = inTextOffset + varLen + 2;
                 }
 
