@@ -27,7 +27,6 @@ namespace RKIWeb
             string Response_BDK_KCV = "";
             byte[] Request_KeyInfo;
 			byte[] Response_ACK = new byte[2]; 			
-            string storagekey_command = "";
 			byte[] Response_KSR = null;
 		    string Plaintext = "";	   
 		    rkmsBB = "";
@@ -39,12 +38,11 @@ namespace RKIWeb
 	       	string[] tagfields = new string[] {"020202F2", serialnum, stringCSK, "010843", stringCEK};
 	       	
          	string request_command = string.Concat(tagfields);
-			storagekey_command = request_command;
 			
             string TR31 = "";
             
             // On failure, Plaintext carries the error text that is logged below.
-            bool retval = SendToWebPKIRKI(isTest,isMfg,storagekey_command,ref Plaintext, ref webURL);
+            bool retval = SendToWebPKIRKI(isTest,isMfg,request_command,ref Plaintext, ref webURL);
             if(retval == false) {
                 strOutputLog = string.Concat(strOutputLog, Plaintext, "\r\n");
                 return RETURN_CODE.RETURN_CODE_NAK;          
@@ -122,9 +120,7 @@ namespace RKIWeb
              
             strOutputLog = string.Concat(strOutputLog, "Retrieve Key Response: Success \r\n");   
             // The hex reader reply is forwarded to the service together with the serial number.
-            storagekey_command = string.Concat("020702F7", serialnum, DeviceData);
-
-            request_command = storagekey_command;
+            request_command = string.Concat("020702F7", serialnum, DeviceData);
             retval = SendToWebPKIRKI(isTest,isMfg,request_command,ref Plaintext, ref webURL);
             if(retval == false)            
             {
@@ -188,9 +184,7 @@ namespace RKIWeb
             DeviceData =  Common.getHexStringFromBytes(Response_ACK).ToUpper();           
             
             // Sends the serial number and the reader's KCV reply to the web API as the last step.
-            string request_command2 = string.Concat("803C000000", serialnum, DeviceData); 
-
-            request_command = request_command2;
+            request_command = string.Concat("803C000000", serialnum, DeviceData);
             retval = SendToWebAPI(isTest,isMfg,request_command,ref Plaintext);
             if(retval == false)  
             {
