@@ -93,7 +93,7 @@ namespace RKIWeb
 
             // The reader calls must run in this order, because each server request is built from
             // the reader's previous answer.
-            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("20")[0], commandToSend, ref dataToSend, (int)cmdLen, bFirmware, strOutputCommand);
+            rc = IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("20")[0], commandToSend, ref dataToSend, cmdLen, bFirmware, strOutputCommand);
 
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -122,7 +122,7 @@ namespace RKIWeb
 
             commandToSend = Common.getByteArray(strCommandString);
 
-            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("24")[0], commandToSend, ref dataOut, (int)cmdLen, bFirmware, strOutputCommand);
+            rc = IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("24")[0], commandToSend, ref dataOut, cmdLen, bFirmware, strOutputCommand);
             // dataOut is converted before rc is checked, but it is only used after a successful
             // call.
             strCommandString = Common.getHexStringFromBytes(dataOut).ToUpper();
@@ -171,7 +171,7 @@ namespace RKIWeb
             // Send the Key Request Response data received from RKI server to MSR
             commandToSend = Common.getByteArray(strDataOut);
 
-            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("24")[0], commandToSend, ref dataOut, (int)cmdLen, bFirmware, strOutputCommand);
+            rc = IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("24")[0], commandToSend, ref dataOut, cmdLen, bFirmware, strOutputCommand);
             if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 strOutputLog += "MSR has received and processed Key Request Response Command data.\r\n";
@@ -200,7 +200,7 @@ namespace RKIWeb
 
             commandToSend = Common.getByteArray(strCommandString);
 
-            rc = (RETURN_CODE)IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("22")[0], commandToSend, ref dataOut, (int)cmdLen, bFirmware, strOutputCommand);
+            rc = IDTObj.device_sendVivoCommandP2_ext(Common.getByteArray("FE")[0], Common.getByteArray("22")[0], commandToSend, ref dataOut, cmdLen, bFirmware, strOutputCommand);
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 strOutputLog += "Sorry an error has occurred.\r\n";

@@ -24,7 +24,6 @@ namespace RKIWeb
                 string receivedRKI = "";
                 string sendRKI = "";
                 byte[] bin = new byte[256];
-                byte[] inputStrBuff = new byte[256];
                 byte[] recvData = new byte[2048];
                 bool calcNextNGA = false;
                 bool calcNextITP = false;
@@ -313,7 +312,7 @@ namespace RKIWeb
                         // overwritten by the return true below.
                         retValue = SendToWebLegacyRKI(isTest, inputLine, ref sendRKI);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {}
 
 
@@ -322,7 +321,7 @@ namespace RKIWeb
             }
             catch (Exception ex)
             {
-                strOutputLog += "Exception: " + ex.Message.ToString();
+                strOutputLog += "Exception: " + ex.Message;
             }
             return false;
         }

@@ -109,7 +109,7 @@ namespace RKIWeb
             {
                 // The exception message is the fallback. For HTTP error statuses it is replaced by
                 // the server's error body, which is returned as sent, not upper-cased.
-                responseText = webe.Message.ToString();
+                responseText = webe.Message;
                 if (webe.Status == WebExceptionStatus.ProtocolError)
                 {
                     using (StreamReader sr = new StreamReader(webe.Response.GetResponseStream()))
@@ -179,7 +179,7 @@ namespace RKIWeb
             }
             catch(WebException webe)
             {
-                responseText = webe.Message.ToString();
+                responseText = webe.Message;
                 return false;
             }
             return rt;
@@ -262,7 +262,7 @@ namespace RKIWeb
             }
             catch (WebException webe)
             {
-                responseText = webe.Message.ToString();
+                responseText = webe.Message;
                 string responseDetail = "";
 
                 // The 404 test compares the whole exception message text. Only an exact match
@@ -270,7 +270,7 @@ namespace RKIWeb
                 // which endpoint was missing.
                 if (string.Equals(responseText, "THE REMOTE SERVER RETURNED AN ERROR: (404) NOT FOUND.", StringComparison.OrdinalIgnoreCase))
                 {
-                    responseText = webAddr + "\r\n" + webe.Message.ToString();
+                    responseText = webAddr + "\r\n" + webe.Message;
                     return false;
                 }
 
@@ -319,7 +319,7 @@ namespace RKIWeb
             }
             catch (WebException webe)
             {
-                responseText = webe.Message.ToString();
+                responseText = webe.Message;
                 string responseDetail = "";
 
                 // Unlike SendToWebPKIRKI, this looks for the 404 text anywhere in the message, and
@@ -360,7 +360,7 @@ namespace RKIWeb
                 urlEntry = "https://" + LegacyIP + "/RKWT6/RKWT6.dll";
             }
 
-            return SubmitPostData(urlEntry, postData, ref responseText); ;
+            return SubmitPostData(urlEntry, postData, ref responseText);
         }
 
         /// <summary>
