@@ -234,9 +234,9 @@ namespace RKIWeb
                 blSucc = true;
             else
             {
-                // On failure the log is replaced, not appended, so earlier progress lines are lost
-                // and the caller sees only this message with rkmsBB set to "nothing".
-                strOutputLog = "Call RKI Fail";
+                // On failure this message is appended to the exchange's log, which keeps the
+                // reason, and rkmsBB is set to "nothing".
+                strOutputLog += "Call RKI Fail";
                 rkmsBB = "nothing";
             }
 
@@ -279,7 +279,7 @@ namespace RKIWeb
                 blSucc = true;
             else
             {
-                strOutputLog = "Call RKI Fail";
+                strOutputLog += "Call RKI Fail";
                 rkmsBB = "nothing";
             }
 
@@ -310,7 +310,7 @@ namespace RKIWeb
                 blSucc = true;
             else
             {
-                // Unlike the other entry points, the failure text is appended to the log and
+                // As in the other entry points, the failure text is appended to the log; here it
                 // carries the hex return code and its description.
                 strOutputLog += " Call RKI Failed." + "(" + String.Format("0x{0:X}", (UInt16)rt) + ")" + errorCode.getErrorString(rt) + "\r\n";
                 rkmsBB = "nothing";

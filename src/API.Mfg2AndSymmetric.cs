@@ -81,7 +81,7 @@ namespace RKIWeb
             }
             else
             {
-                strOutputLog = "Failed to process RKI.\r\n";
+                strOutputLog += "Failed to process RKI.\r\n";
                 rkmsBB = "F000";
             }
 

@@ -56,7 +56,8 @@ namespace RKIWeb.Tests
             string rkmsBB = "", log = "";
 
             Assert.False(API.ProcessRKIPKI(Idg, Serial, TestCSK, ref rkmsBB, ref log));
-            Assert.Equal("Call RKI Fail", log);
+            Assert.Contains("device_sendVivoCommandP2_ext(10, 00, CSK ..) Failed", log);
+            Assert.EndsWith("Call RKI Fail", log);
             Assert.Equal("nothing", rkmsBB);
         }
 
@@ -186,7 +187,8 @@ namespace RKIWeb.Tests
             string rkmsBB = "", log = "", webURL = "";
 
             Assert.False(API.ProcessRKIMFG2_URL(DEVICE_PROTOCOL_Types.SPA2, Serial, TestCSK, TestCEK, ref rkmsBB, ref log, ref webURL));
-            Assert.Equal("Failed to process RKI.\r\n", log);
+            Assert.Contains("KEY CERTIFICATION CMD SEND TO DEVICE RET CODE", log);
+            Assert.EndsWith("Failed to process RKI.\r\n", log);
             Assert.Equal("F000", rkmsBB);
         }
     }
