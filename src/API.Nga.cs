@@ -37,7 +37,7 @@ namespace RKIWeb {
             strOutputLog = "";
 
             strSend = "CGN~" + serialnum + stringCSK;
-            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue) || string.IsNullOrEmpty(strWSReturnValue))
+            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue) || strWSReturnValue.Length < 4)
             {
                 strOutputLog = strOutputLog + strWSReturnValue;
                 return RETURN_CODE.RETURN_CODE_KEYREGEN__WS_CONNECT_FAIL;
@@ -155,7 +155,7 @@ namespace RKIWeb {
             strOutputLog = strOutputLog + "[Step 2 - CGN-STRINGKEY] ";
 
             strSend = "CGN3~" + serialnum + strResponse;
-            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue) || string.IsNullOrEmpty(strWSReturnValue))
+            if (!SendToWebAPI(isTest, isMfg, strSend, ref strWSReturnValue) || strWSReturnValue.Length < 4)
             {
                 strOutputLog = strOutputLog + strWSReturnValue;
                 return RETURN_CODE.RETURN_CODE_KEYREGEN__WS_CONNECT_FAIL;
