@@ -203,8 +203,7 @@ namespace RKIWeb {
                 // with the prompt-to-go-online code and no further steps run.
                 if (ucRSend.Length != 0)
                 {
-                    string strResp = ucRSend[CGN_xml_key_length_offset].ToString();
-                    if (strResp == "176")
+                    if (ucRSend[CGN_xml_key_length_offset] == 0xB0)
                     {
                         string keyLength = ucRSend[CGN_xml_key_length_offset + 1].ToString("x6");
                         if ("813780" + keyLength == "813782")

@@ -170,7 +170,7 @@ namespace RKIWeb
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
             }
             bool verified = false;
-            if (verifyAck.Length != 0 && verifyAck[0].ToString() == "160")
+            if (verifyAck.Length != 0 && verifyAck[0] == 0xA0)
                 verified = true;
             if (!verified)
                 return RETURN_CODE.RETURN_CODE_PROCESSING_ERROR;
