@@ -84,9 +84,7 @@ namespace RKIWeb
                 stringWebServerResponsePKI = stringWebServerResponsePKI.Substring(inTextOffset, (stringWebServerResponsePKI.Length - inTextOffset));
                 stringKSN = stringWebServerResponsePKI.Substring(4, 20);
                 string stringRespPacket = stringWebServerResponsePKI.Substring(24, (stringWebServerResponsePKI.Length - 24));
-                byte[] bytesRespPacket = Common.getByteArray(stringRespPacket);
-
-                dataOut = bytesRespPacket;
+                dataOut = Common.getByteArray(stringRespPacket);
                 // The 0xB5 command group is used for every device step. Only the sub-command byte
                 // changes: 2D here, then 12, 52 and 4C.
                 rc = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("b5")[0], Common.getByteArray("2d")[0], dataOut, ref dataInRespId, target, false, "");
@@ -148,8 +146,7 @@ namespace RKIWeb
                 stringWebServerResponsePKI = stringWebServerResponsePKI.Substring(inTextOffset, (stringWebServerResponsePKI.Length - inTextOffset));
                 stringKSN = stringWebServerResponsePKI.Substring(4, 20);
                 stringRespPacket = stringWebServerResponsePKI.Substring(24, (stringWebServerResponsePKI.Length - 24));
-                bytesRespPacket = Common.getByteArray(stringRespPacket);
-                dataOut = bytesRespPacket;
+                dataOut = Common.getByteArray(stringRespPacket);
                 rc = IDTechSDK.IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("b5")[0], Common.getByteArray("52")[0], dataOut, ref dataIn, target, false, "");
                 if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {

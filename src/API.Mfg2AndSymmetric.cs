@@ -120,8 +120,7 @@ namespace RKIWeb
                 return bRet;
             }
 
-            string strResponse = Common.getHexStringFromBytes(response);
-            strKSN = strResponse.ToUpper();
+            strKSN = Common.getHexStringFromBytes(response).ToUpper();
 
             string rkiCommand = "";
             strResult = "";
